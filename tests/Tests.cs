@@ -50,6 +50,7 @@ static class Tests
         Check("a bad md5 writes no record", !File.Exists(record));
 
         string options = "{\"Resolution\":3,\"WindowMode\":1}";
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Webzen\Mu\Config", false);
         b.SaveSettings(options);
         Check("options are saved", b.GetSettings() == options
             && (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\Webzen\Mu\Config", "WindowMode", 0) == 1);

@@ -60,7 +60,7 @@ namespace HuyenThoaiLauncher
         public void UiReady() { Check(false); }
         public void Repair() { Check(true); }
 
-        // One check at a time, on a background thread; Repair (all) trusts no record and hashes every file.
+        // One check at a time, in the background; Repair trusts no record and hashes every file.
         void Check(bool all)
         {
             if (Interlocked.Exchange(ref busy, 1) == 1) return;
