@@ -13,9 +13,9 @@ namespace HuyenThoaiLauncher
         [STAThread]
         static void Main()
         {
-            try { ServicePointManager.DefaultConnectionLimit = 8; ServicePointManager.Expect100Continue = false; } catch { }
+            try { ServicePointManager.Expect100Continue = false; } catch { }
             try { ServicePointManager.DefaultConnectionLimit = 16; } catch { }
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288); }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { } }
 
             try { if (Setup.Run()) return; } catch { }
