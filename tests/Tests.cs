@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using HuyenThoaiLauncher;
 
-// Runs Main_ as Program.Main does and calls its Bridge as the page does, against stubs/server.py.
+// Runs MainForm as Program.Main does and calls its Bridge as the page does, against stubs/server.py.
 static class Tests
 {
     static int passed, failed;
@@ -26,14 +26,14 @@ static class Tests
         var server = Process.Start("python3", "stubs/server.py " + served + " " + port);
         Environment.SetEnvironmentVariable("HTLD_SERVER", "http://127.0.0.1:" + port + "/");
 
-        Main_ m = null;
-        var ui = new Thread(delegate () { m = new Main_ { Root = tmp }; Application.Run(m); });
+        MainForm m = null;
+        var ui = new Thread(delegate () { m = new MainForm { Root = tmp }; Application.Run(m); });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         Check("window opens", Wait(() => m != null && m.Visible));
         Wait(() => File.Exists(served + "manifest.json"));
         var b = (Bridge)((WebBrowser)m.Controls[0]).ObjectForScripting;
-        FieldInfo busy = typeof(Main_).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
+        FieldInfo busy = typeof(MainForm).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
         Action<Action> check = delegate (Action job) { job(); Wait(() => (int)busy.GetValue(m) == 0); };
 
         check(b.Ready);

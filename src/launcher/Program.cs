@@ -25,9 +25,9 @@ namespace HuyenThoaiLauncher
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.ThreadException += (s, e) => Main_.Fatal(e.Exception);
-            AppDomain.CurrentDomain.UnhandledException += (s, e) => Main_.Fatal(e.ExceptionObject as Exception);
-            Application.Run(new Main_());
+            Application.ThreadException += (s, e) => MainForm.Fatal(e.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => MainForm.Fatal(e.ExceptionObject as Exception);
+            Application.Run(new MainForm());
             GC.KeepAlive(mu);
         }
     }
@@ -109,8 +109,8 @@ namespace HuyenThoaiLauncher
     [ComVisible(true)]
     public class Bridge
     {
-        private readonly Main_ m;
-        public Bridge(Main_ m) { this.m = m; }
+        private readonly MainForm m;
+        public Bridge(MainForm m) { this.m = m; }
 
         public void Drag() { m.BeginDrag(); }
         public void Min() { m.BeginInvoke(new Action(delegate { m.WindowState = FormWindowState.Minimized; })); }

@@ -11,7 +11,7 @@ using Microsoft.Win32;
 
 namespace HuyenThoaiLauncher
 {
-    public class Main_ : Form
+    public class MainForm : Form
     {
         const string SERVER = "https://download.huyenthoailucdia.vn/";
         const string LANG_KEY = @"HKEY_CURRENT_USER\Software\HuyenThoaiLucDiaMU", MU_KEY = @"HKEY_CURRENT_USER\Software\Webzen\Mu\Config";
@@ -24,7 +24,7 @@ namespace HuyenThoaiLauncher
         int busy;
         public string Root { get; set; }
 
-        public Main_()
+        public MainForm()
         {
             Root = Application.StartupPath;
             Text = "Huyền Thoại Lục Địa MU";
